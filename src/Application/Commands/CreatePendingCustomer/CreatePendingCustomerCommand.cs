@@ -1,0 +1,40 @@
+using MediatR;
+using PublisherBackend.Storage;
+using PublisherBackend.Storage.Models;
+
+namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreatePendingCustomer;
+
+[Obsolete]
+public sealed record CreatePendingCustomerCommand(
+    PublisherBackend.TokenRetriever.App.Application.Commands.CreateRegistration.CreateRegistrationCommand Command)
+    : IRequest<Guid>;
+
+[Obsolete]
+public sealed class CreatePendingCustomerCommandHandler : IRequestHandler<CreatePendingCustomerCommand, Guid>
+{
+    private readonly PublisherBackendDbContext _dbContext;
+
+    public CreatePendingCustomerCommandHandler(PublisherBackendDbContext dbContext)
+    {
+        _dbContext = dbContext;
+    }
+
+    public async Task<Guid> Handle(CreatePendingCustomerCommand request, CancellationToken ct)
+    {
+        var now = DateTime.UtcNow;
+
+        var dbPendingCustomer = new DbPendingCustomerRegistration
+        {
+            Id = Guid.NewGuid(),
+            PublisherId = request.Command.PublisherId,
+            CreatedAt = now,
+            Json = request.Command.ToString()
+        };
+
+        await _dbContext.PendingCustomerRegistrations.AddAsync(dbPendingCustomer, ct);
+
+        await _dbContext.SaveChangesAsync(ct);
+
+        return dbPendingCustomer.Id;
+    }
+}
