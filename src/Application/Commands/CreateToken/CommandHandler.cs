@@ -5,11 +5,9 @@ using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.Scenarios.Events;
 using PublisherBackend.TokenManagement;
 using PublisherBackend.TokenManagement.Retrievement;
-using PublisherBackend.TokenManagement.Retrievement.UnauthorizedTokenGetter;
 using PublisherBackend.TokenRetriever.Contracts;
 using PublisherBackend.TokenRetriever.Contracts.CreateToken;
 using Core.Extensions;
-using Core.Serialization.Json;
 using Newtonsoft.Json.Linq;
 
 namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateToken;

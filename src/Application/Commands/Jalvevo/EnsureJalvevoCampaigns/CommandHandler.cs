@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using Core.Exceptions;
 using Core.Extensions;
 using Core.RabbitMqTransport;
-using Core.Storage.EntityFrameworkCore;
 using Core.Storage.Extensions;
 using Core.Storage.Models;
 using Microsoft.EntityFrameworkCore;

@@ -1,0 +1,3 @@
+namespace PublisherBackend.TokenRetriever.Contracts.GetCustomerToken;
+
+public sealed record Query(string CustomerId, Guid PublisherId) : IRequest<TokenInfo>;

@@ -1,0 +1,2 @@
+global using Core.Storage.Extensions;
+global using MediatR;

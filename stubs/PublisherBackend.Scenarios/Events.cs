@@ -1,0 +1,48 @@
+// Stand-in for the company's PublisherBackend.Scenarios library: platform events and operations and the client that posts them.
+using Newtonsoft.Json.Linq;
+using PublisherBackend.ConfigHub.Client;
+
+namespace PublisherBackend.Scenarios.Events;
+
+public class Event
+{
+    public string Id { get; set; } = null!;
+    public string Type { get; set; } = null!;
+    public string? CustomerId { get; set; }
+    public Guid? PublisherId { get; set; }
+    public JObject Definition { get; set; } = null!;
+}
+
+public class Operation
+{
+    public string Id { get; set; } = null!;
+    public string Type { get; set; } = null!;
+    public string? CustomerId { get; set; }
+    public Guid? PublisherId { get; set; }
+    public JObject Definition { get; set; } = null!;
+}
+
+public sealed class OperationNotExecutedException : Exception
+{
+    public OperationNotExecutedException(string message) : base(message)
+    {
+    }
+}
+
+public static class EventHttpClientFactoryExtensions
+{
+    public const string PlatformApiUrlPath = "platform.api.url";
+
+    public static async Task<HttpClient> CreateEventHttpClient(this IHttpClientFactory factory, IConfigHubClient configHub, Guid publisherId)
+    {
+        var url = await configHub.GetString(PlatformApiUrlPath, publisherId);
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var baseAddress))
+        {
+            throw new InvalidOperationException($"Publisher {publisherId} has no valid '{PlatformApiUrlPath}' setting.");
+        }
+
+        var client = factory.CreateClient();
+        client.BaseAddress = baseAddress;
+        return client;
+    }
+}

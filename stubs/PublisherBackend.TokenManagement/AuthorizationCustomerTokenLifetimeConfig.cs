@@ -1,0 +1,11 @@
+// Stand-in for the company's PublisherBackend.TokenManagement library: the publisher's customer token lifetime setting.
+namespace PublisherBackend.TokenManagement.Options;
+
+public sealed class AuthorizationCustomerTokenLifetimeConfig
+{
+    public int Days { get; set; }
+
+    public TimeSpan ToTtl() => Days > 0
+        ? TimeSpan.FromDays(Days)
+        : throw new InvalidOperationException($"customerTokenLifetime.Days must be positive, got {Days}.");
+}
