@@ -63,7 +63,7 @@ internal class Program
 
         builder.Services.AddTokenManagementRabbitMqClient();
 
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        builder.Services.AddControllers(x => x.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddNewtonsoftJson();
 
         builder.Services.AddControllersWithViews();
 
