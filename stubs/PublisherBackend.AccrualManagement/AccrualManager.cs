@@ -18,11 +18,6 @@ public sealed class AccrualManager : IAccrualManager
 
     public Task CreateAsync(AccrualCreationRequest request)
     {
-        if (string.IsNullOrWhiteSpace(request.CustomerId))
-        {
-            throw new ArgumentException("Customer id is required.", nameof(request));
-        }
-
         _logger.LogInformation(
             "Accrual {Code} of {Amount} {Currency} for customer {CustomerId} of publisher {PublisherId}: {Accrual}",
             request.Code,

@@ -32,16 +32,6 @@ public sealed class CustomerCardManager : ICustomerCardManager
 
     public Task StoreCustomerCard(StoreCardRequest request, Guid publisherId, CancellationToken ct)
     {
-        if (string.IsNullOrWhiteSpace(request.CustomerId))
-        {
-            throw new ArgumentException("Customer id is required.", nameof(request));
-        }
-
-        if (string.IsNullOrWhiteSpace(request.CardNumber))
-        {
-            throw new ArgumentException("Card number is required.", nameof(request));
-        }
-
         var cards = _cards.GetOrAdd((publisherId, request.CustomerId), _ => new List<CustomerCard>());
         lock (cards)
         {

@@ -35,14 +35,8 @@ public static class EventHttpClientFactoryExtensions
 
     public static async Task<HttpClient> CreateEventHttpClient(this IHttpClientFactory factory, IConfigHubClient configHub, Guid publisherId)
     {
-        var url = await configHub.GetString(PlatformApiUrlPath, publisherId);
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var baseAddress))
-        {
-            throw new InvalidOperationException($"Publisher {publisherId} has no valid '{PlatformApiUrlPath}' setting.");
-        }
-
         var client = factory.CreateClient();
-        client.BaseAddress = baseAddress;
+        client.BaseAddress = new Uri((await configHub.GetString(PlatformApiUrlPath, publisherId))!);
         return client;
     }
 }

@@ -5,7 +5,5 @@ public sealed class AuthorizationCustomerTokenLifetimeConfig
 {
     public int Days { get; set; }
 
-    public TimeSpan ToTtl() => Days > 0
-        ? TimeSpan.FromDays(Days)
-        : throw new InvalidOperationException($"customerTokenLifetime.Days must be positive, got {Days}.");
+    public TimeSpan ToTtl() => TimeSpan.FromDays(Days);
 }

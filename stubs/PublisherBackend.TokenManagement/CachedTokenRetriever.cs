@@ -76,7 +76,7 @@ public sealed class CachedTokenRetriever : ICachedTokenRetriever
         }
 
         var token = await _mediator.Send(new GetCustomerTokenQuery(request.CustomerId, publisherId), ct);
-        if (token is not null && token != TokenInfo.Empty)
+        if (token != TokenInfo.Empty)
         {
             return token;
         }

@@ -28,36 +28,11 @@ public sealed class TokenCacheManager : ITokenCacheManager
         return Guid.TryParse(value, out var tokenId) ? tokenId : null;
     }
 
-    public Task Write(string customerId, Guid tokenId, Guid publisherId, TimeSpan ttl)
-    {
-        if (ttl <= TimeSpan.Zero)
-        {
-            return Delete(customerId, tokenId, publisherId);
-        }
+    public Task Write(string customerId, Guid tokenId, Guid publisherId, TimeSpan ttl) =>
+        Store(customerId, tokenId, publisherId, new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = ttl });
 
-        return Store(customerId, tokenId, publisherId,
-            new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = ttl });
-    }
-
-    public Task Write(string customerId, Guid tokenId, Guid publisherId, DateTime? expiresAt)
-    {
-        if (expiresAt is null)
-        {
-            return Store(customerId, tokenId, publisherId, new DistributedCacheEntryOptions());
-        }
-
-        var expiresAtUtc = expiresAt.Value.Kind == DateTimeKind.Local
-            ? expiresAt.Value.ToUniversalTime()
-            : DateTime.SpecifyKind(expiresAt.Value, DateTimeKind.Utc);
-
-        if (expiresAtUtc <= DateTime.UtcNow)
-        {
-            return Delete(customerId, tokenId, publisherId);
-        }
-
-        return Store(customerId, tokenId, publisherId,
-            new DistributedCacheEntryOptions { AbsoluteExpiration = new DateTimeOffset(expiresAtUtc) });
-    }
+    public Task Write(string customerId, Guid tokenId, Guid publisherId, DateTime? expiresAt) =>
+        Store(customerId, tokenId, publisherId, new DistributedCacheEntryOptions { AbsoluteExpiration = expiresAt });
 
     public Task DeleteCustomerPointerToToken(string customerId, Guid publisherId) =>
         _cache.RemoveAsync(CustomerKey(customerId, publisherId));
@@ -69,12 +44,6 @@ public sealed class TokenCacheManager : ITokenCacheManager
     {
         await _cache.SetStringAsync(CustomerKey(customerId, publisherId), tokenId.ToString("N"), options);
         await _cache.SetStringAsync(TokenKey(tokenId, publisherId), customerId, options);
-    }
-
-    private async Task Delete(string customerId, Guid tokenId, Guid publisherId)
-    {
-        await DeleteCustomerPointerToToken(customerId, publisherId);
-        await DeleteTokenPointerToCustomer(tokenId, publisherId);
     }
 
     private static string CustomerKey(string customerId, Guid publisherId) =>
