@@ -206,8 +206,8 @@ public sealed class RegistrationsController : ControllerBase
             // Redirects to the host the command returned, or to the current host when none is
             // given; the scheme is always https.
             var uriBuilder = UriHelper.BuildAbsolute("https", string.IsNullOrEmpty(result.RedirectHost) ? HttpContext.Request.Host : new(result.RedirectHost));
-            // A permanent redirect, so clients may cache it.
-            HttpContext.Response.StatusCode = StatusCodes.Status301MovedPermanently;
+            // A temporary redirect, so clients do not cache the issued token.
+            HttpContext.Response.StatusCode = StatusCodes.Status302Found;
 
             HttpContext.Response.Headers.Add("Location", QueryHelpers.AddQueryString(uriBuilder.TrimEnd('/'), parameters));
         }

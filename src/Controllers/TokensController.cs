@@ -107,6 +107,7 @@ public sealed class TokensController : ControllerBase
                 FirstName = request.FirstName,
                 LastName = request.LastName,
                 PhoneHash = request.PhoneHash,
+                Environment = _environment.EnvironmentName,
                 PublisherId = publisherId,
                 RequestBody = Newtonsoft.Json.Linq.JObject.FromObject(request)
             }, publisherId, ct);

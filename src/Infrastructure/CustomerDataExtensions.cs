@@ -42,9 +42,8 @@ public static class CustomerDataExtensions
             }
         }
 
-        // The returned text starts after the character following '+': "+79991234567" gives
-        // "9991234567", and "+7" gives "".
-        phoneNumberSpan = phoneSpan[2..];
+        // The returned text is every digit after '+': "+79991234567" gives "79991234567".
+        phoneNumberSpan = phoneSpan[1..];
 
         return phoneNumberSpan.ToString();
     }

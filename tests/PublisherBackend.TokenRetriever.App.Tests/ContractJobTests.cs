@@ -116,9 +116,14 @@ public sealed class ContractJobTests(AppFixture f)
     [Fact]
     public async Task PendingCustomer_IsAddedAndRemoved()
     {
-        var id = await f.Send(new CreatePendingCustomerCommand(Registration(Phone())));
+        var phone = Phone();
+        var id = await f.Send(new CreatePendingCustomerCommand(Registration(phone)));
         await using (var db = f.Db())
-            Assert.True(await db.PendingCustomerRegistrations.AnyAsync(x => x.Id == id && x.PublisherId == Demo));
+        {
+            var json = JObject.Parse((await db.PendingCustomerRegistrations.SingleAsync(x => x.Id == id && x.PublisherId == Demo)).Json);
+            Assert.Equal(phone, json.Value<string>("PhoneNumber"));
+            Assert.Null(json.Property("Password"));
+        }
 
         await f.Send(new RemovePendingCustomerCommand(id, Demo));
 

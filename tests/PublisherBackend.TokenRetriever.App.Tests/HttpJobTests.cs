@@ -1,5 +1,7 @@
 using System.Text;
 using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.Caching.Distributed;
+using PublisherBackend.PhoneVerification.Contracts;
 using PublisherBackend.CustomerManagement.CustomerCards;
 using PublisherBackend.TokenManagement;
 using PublisherBackend.TokenRetriever.App.Infrastructure.Cache;
@@ -39,16 +41,18 @@ public sealed class HttpJobTests(AppFixture f)
     {
         var phone = Phone();
 
-        var response = await f.Client.PostAsJsonAsync("/api/customers/registrations", new
+        var response = await f.Client.PostAsync("/api/customers/registrations", new StringContent(JObject.FromObject(new
         {
             phoneCode = "7", phoneNumber = phone, email = $"{phone}@example.com", isAccepted = true,
-            password = "secret", captchaCode = "ok", chatId = 1001,
-        });
+            Password = "secret", captchaCode = "ok", chatId = 1001,
+        }).ToString(), Encoding.UTF8, "application/json"));
 
         await TokenOf(response);
         await using var db = f.Db();
         var row = await db.CustomerRegistrations.Include(x => x.UtmOptions).SingleAsync(x => x.CustomerId == "7" + phone);
         Assert.Equal("telegram", row.UtmOptions!.Source);
+        Assert.DoesNotContain("secret", row.AdditionalInformation!.ToString());
+        Assert.True(await f.HasPassword("7" + phone, "secret"));
     }
 
     [Fact]
@@ -93,15 +97,17 @@ public sealed class HttpJobTests(AppFixture f)
     }
 
     [Fact]
-    public async Task RestorePassword_ChangesPassword()
+    public async Task RestorePassword_ChangesPasswordOfVerifiedPhone()
     {
         var phone = Phone();
         var customer = await f.Customer(phone);
+        var body = new { command = new { phoneCode = "7", phoneNumber = phone }, password = "new" };
 
-        var response = await f.Client.PatchAsJsonAsync("/api/customers/recover",
-            new { command = new { phoneCode = "7", phoneNumber = phone }, password = "new" });
+        Assert.Equal(HttpStatusCode.BadRequest, (await f.Client.PatchAsJsonAsync("/api/customers/recover", body)).StatusCode);
+        Assert.True(await f.HasPassword(customer, "secret"));
 
-        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        await f.Service<IDistributedCache>().SetStringAsync(VerificationCacheKey.For(Demo, "7" + phone), "1");
+        Assert.Equal(HttpStatusCode.NoContent, (await f.Client.PatchAsJsonAsync("/api/customers/recover", body)).StatusCode);
         Assert.True(await f.HasPassword(customer, "new"));
     }
 
@@ -125,7 +131,7 @@ public sealed class HttpJobTests(AppFixture f)
 
         var response = await f.Client.GetAsync($"/api/customers/registrations-ok?logged_user_id={user}");
 
-        await AssertRedirect(response, HttpStatusCode.MovedPermanently, "https://localhost?token=", user);
+        await AssertRedirect(response, HttpStatusCode.Redirect, "https://localhost?token=", user);
     }
 
     [Fact]
@@ -135,7 +141,7 @@ public sealed class HttpJobTests(AppFixture f)
 
         var response = await f.Client.GetAsync($"/api/customers/registrations-taltato?subId={subId}&click=1");
 
-        await AssertRedirect(response, HttpStatusCode.MovedPermanently, "https://localhost?click=1&token=", subId[..8]);
+        await AssertRedirect(response, HttpStatusCode.Redirect, "https://localhost?click=1&token=", subId[..8]);
     }
 
     [Fact]
@@ -145,7 +151,7 @@ public sealed class HttpJobTests(AppFixture f)
 
         var response = await f.Client.GetAsync($"/api/customers/land-by-customer-id?customerId={customer}&a=b");
 
-        await AssertRedirect(response, HttpStatusCode.MovedPermanently, $"https://localhost?customerId={customer}&a=b&token=", customer);
+        await AssertRedirect(response, HttpStatusCode.Redirect, $"https://localhost?customerId={customer}&a=b&token=", customer);
     }
 
     [Theory]

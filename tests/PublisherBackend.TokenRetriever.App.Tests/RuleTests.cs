@@ -160,13 +160,13 @@ public sealed class RuleTests(AppFixture f)
         await Assert.ThrowsAsync<OperationNotExecutedException>(() => f.Send(new CreateToken.Command { CustomerId = Id(), PublisherId = FailingPublisher }));
 
     [Theory]
-    [InlineData("+79991234567", "9991234567")]
+    [InlineData("+79991234567", "79991234567")]
     [InlineData("79991234567", null)]
     [InlineData("+7999-123", null)]
     [InlineData("+", null)]
     [InlineData("", null)]
     [InlineData(null, null)]
-    public void GetPhoneNumberOrDefault_DropsPlusAndCountryDigit(string? phone, string? expected) =>
+    public void GetPhoneNumberOrDefault_DropsPlus(string? phone, string? expected) =>
         Assert.Equal(expected, phone!.GetPhoneNumberOrDefault());
 
     [Theory]

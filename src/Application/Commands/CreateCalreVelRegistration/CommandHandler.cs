@@ -62,7 +62,7 @@ internal sealed class CommandHandler : IRequestHandler<Command, ResultElement>
             { "token", result.Token.ToString() },
         };
 
-        return new ResultElement(HttpStatusCode.Moved, headers);
+        return new ResultElement(HttpStatusCode.Found, headers);
     }
 
     private static async Task<bool> ValidateHashAsync(Command request, CancellationToken ct)

@@ -28,7 +28,7 @@ public class CreateCardCommandHandler : IRequestHandler<CreateCardCommand>
 		{
 			PublisherId = request.PublisherId,
 			CardNumber = request.Number,
-			CardType = CustomerCardType.Ean13,
+			CardType = request.Type,
 			CustomerId = request.CustomerId,
 			SkipPushingToPlatform = request.SkipPushingToPlatform,
 		};

@@ -190,7 +190,7 @@ namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateCustome
 			if (!response.IsSuccessStatusCode)
 			{
 				throw new OperationNotExecutedException(
-					$"Request for publisher {request.PublisherId} body {operationRequestBody} executed with status code {response.StatusCode}");
+					$"Request for publisher {request.PublisherId} body {await operationRequestBody.ReadAsStringAsync()} executed with status code {response.StatusCode}");
 			}
 
 			var createChannels = CreateChannels(registration);
@@ -275,7 +275,7 @@ namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateCustome
 			if (!response.IsSuccessStatusCode)
 			{
 				throw new OperationNotExecutedException(
-					$"Operation {operation.Type} for publisher {registration.PublisherId} body {operationRequestBody} executed with status code {response.StatusCode}");
+					$"Operation {operation.Type} for publisher {registration.PublisherId} body {await operationRequestBody.ReadAsStringAsync()} executed with status code {response.StatusCode}");
 			}
 
 			// A null body or a missing property gives null here. The next check turns that into an
@@ -283,7 +283,7 @@ namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateCustome
 			var result = JsonConvert.DeserializeObject<GenerateCustomerIdResponse>(await response.Content.ReadAsStringAsync())?.CustomerId;
 			if (string.IsNullOrEmpty(result))
 			{
-				throw new ArgumentNullException($"Operation {operation.Type} for publisher {registration.PublisherId} executed with invalid customerId.");
+				throw new ArgumentNullException("customerId", $"Operation {operation.Type} for publisher {registration.PublisherId} executed with invalid customerId.");
 			}
 			return result;
 		}

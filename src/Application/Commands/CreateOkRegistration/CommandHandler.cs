@@ -27,7 +27,7 @@ namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateOkRegis
 		}
 
 		/// <summary>
-		/// Answers with a 301 redirect carrying a fresh token, or with 403 when the publisher's
+		/// Answers with a 302 redirect carrying a fresh token, or with 403 when the publisher's
 		/// config does not allow authorization by customer id or no logged-in user id is given.
 		/// Either way the result is written to the response, and the returned Unit carries nothing.
 		/// </summary>
@@ -60,7 +60,7 @@ namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateOkRegis
 			);
 			// Headers.Add throws if a Location header is already present on the response.
 			_httpContext.Response.Headers.Add("Location", url);
-			_httpContext.Response.StatusCode = 301;
+			_httpContext.Response.StatusCode = 302;
 			return Unit.Value;
 		}
 	}

@@ -1,4 +1,5 @@
 using MediatR;
+using Newtonsoft.Json.Linq;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models;
 
@@ -22,13 +23,15 @@ public sealed class CreatePendingCustomerCommandHandler : IRequestHandler<Create
     public async Task<Guid> Handle(CreatePendingCustomerCommand request, CancellationToken ct)
     {
         var now = DateTime.UtcNow;
+        var json = JObject.FromObject(request.Command);
+        json.Remove(nameof(request.Command.Password));
 
         var dbPendingCustomer = new DbPendingCustomerRegistration
         {
             Id = Guid.NewGuid(),
             PublisherId = request.Command.PublisherId,
             CreatedAt = now,
-            Json = request.Command.ToString()
+            Json = json.ToString()
         };
 
         await _dbContext.PendingCustomerRegistrations.AddAsync(dbPendingCustomer, ct);

@@ -77,6 +77,8 @@ public sealed record CreateRegistrationCommand : IRequest<TokenInfo>
         bool agreesOnLoyalty,
         bool agreesOnAdvertisements,
         bool isAgreeConsent,
+        string? promoCode,
+        long? telegramChatId,
         Guid publisherId,
         JObject? additionalInformation,
         IReadOnlyDictionary<string, string> queryParameters,
@@ -94,6 +96,8 @@ public sealed record CreateRegistrationCommand : IRequest<TokenInfo>
         IsAgreeToMailing = isAgreeToMailing;
         ReferralCode = referralCode;
         UtmOptions = utmOptions;
+        PromoCode = promoCode;
+        TelegramChatId = telegramChatId;
         CustomerId = customerId;
         CardNumber = cardNumber;
         AgreesOnPersonalDataProcess = agreesOnPersonalDataProcess;

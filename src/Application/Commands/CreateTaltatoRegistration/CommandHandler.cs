@@ -67,7 +67,7 @@ public class CommandHandler : IRequestHandler<Command, Unit>
 
         var absoluteServerUri = UriHelper.BuildAbsolute("https", originDomain).TrimEnd('/');
 
-        _httpContext.Response.StatusCode = 301;
+        _httpContext.Response.StatusCode = 302;
 
         _httpContext.Response.Headers.Add(
             "Location",

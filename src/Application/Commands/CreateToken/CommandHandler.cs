@@ -126,7 +126,7 @@ public sealed class CommandHandler : IRequestHandler<Command, TokenInfo>
                     // caller gets an error even though the token exists.
                     if (!response.IsSuccessStatusCode)
                     {
-                        throw new OperationNotExecutedException($"Operation '{OperationName}' for publisher {request.PublisherId} body {operationRequestBody} executed with status code {response.StatusCode}");
+                        throw new OperationNotExecutedException($"Operation '{OperationName}' for publisher {request.PublisherId} body {await operationRequestBody.ReadAsStringAsync()} executed with status code {response.StatusCode}");
                     }
                 }
             }

@@ -65,7 +65,7 @@ public sealed class CommandHandler : IRequestHandler<Contracts.RegisterCustomer.
         var isAgreeConsent = phone.GetValue("isAgreeConsent", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
         var promoCode = phone.GetValue("promoCode", StringComparison.InvariantCultureIgnoreCase)?.ToString();
         var telegramChatId = phone.GetValue("chatId", StringComparison.InvariantCultureIgnoreCase)?.ToObject<long>();
-        request.JObject.Remove("password");
+        request.JObject.Properties().Where(x => x.Name.Equals("password", StringComparison.InvariantCultureIgnoreCase)).ToList().ForEach(x => x.Remove());
         var captchaCode = phone.GetValue("captchaCode")?.ToString();
         var utmOptions = request.UtmOptions;
 

@@ -124,12 +124,11 @@ public sealed class Validator : AbstractValidator<Command>
     }
 
     /// <summary>
-    /// A present field that is not a JSON array of strings makes ToObject throw instead of
-    /// returning "missed"; an empty array passes.
+    /// A field that is absent or not a JSON array gives "missed"; an empty array passes.
     /// </summary>
     private string CheckArray(JObject jObject, CustomerRegistrationConfig.PropertyValidationRules rule)
     {
-        var stringValues = jObject.GetValue(rule.PropertyName)?.ToObject<List<string>>();
+        var stringValues = (jObject.GetValue(rule.PropertyName) as JArray)?.ToObject<List<string>>();
 
         if (stringValues is null)
             return "missed";

@@ -1,3 +1,4 @@
+using Core.Exceptions;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using PublisherBackend.ConfigHub.Client;
@@ -52,9 +53,9 @@ internal sealed class CommandHandler : IRequestHandler<Contracts.ResetPassword.C
             .Where(c => c.PublisherId == request.PublisherId)
             .OrderBy(x => x.CustomerId.Length)
             .ThenBy(x => x.CreatedAt)
-            .FirstAsync(x => (x.PhoneCode == request.PhoneCode && x.PhoneNumber == request.PhoneNumber)
+            .FirstOrDefaultAsync(x => (x.PhoneCode == request.PhoneCode && x.PhoneNumber == request.PhoneNumber)
                              || x.CustomerId == phoneWithCode
-                             || x.CustomerId == request.PhoneNumber, ct);
+                             || x.CustomerId == request.PhoneNumber, ct) ?? throw new NotFoundException();
         var salt = _passwordManager.CreateSalt();
         customerRegistration.PasswordSalt = salt;
         customerRegistration.PasswordHash = _passwordManager.CreateHash(request.Password, salt);
