@@ -165,7 +165,7 @@ public sealed class RegistrationsController : ControllerBase
     }
 
     [HttpGet("registrations-taltato")]
-    public async Task TaltaToRegistration(
+    public async Task TaltatoRegistration(
         [FromQuery] string subId,
         CancellationToken ct)
     {
@@ -205,11 +205,11 @@ public sealed class RegistrationsController : ControllerBase
 
             // Redirects to the host the command returned, or to the current host when none is
             // given; the scheme is always https.
-            var uriBuilder = UriHelper.BuildAbsolute("https", string.IsNullOrEmpty(result.RedirectHost) ? HttpContext.Request.Host : new(result.RedirectHost));
+            var absoluteUri = UriHelper.BuildAbsolute("https", string.IsNullOrEmpty(result.RedirectHost) ? HttpContext.Request.Host : new(result.RedirectHost));
             // A temporary redirect, so clients do not cache the issued token.
             HttpContext.Response.StatusCode = StatusCodes.Status302Found;
 
-            HttpContext.Response.Headers.Add("Location", QueryHelpers.AddQueryString(uriBuilder.TrimEnd('/'), parameters));
+            HttpContext.Response.Headers.Add("Location", QueryHelpers.AddQueryString(absoluteUri.TrimEnd('/'), parameters));
         }
         catch (ValidationException)
         {
@@ -250,8 +250,8 @@ public sealed class RegistrationsController : ControllerBase
             }
         }
 
-        var uriBuilder = UriHelper.BuildAbsolute("https", HttpContext.Request.Host);
-        HttpContext.Response.Headers.Add("Location", QueryHelpers.AddQueryString(uriBuilder.TrimEnd('/'), parameters));
+        var absoluteUri = UriHelper.BuildAbsolute("https", HttpContext.Request.Host);
+        HttpContext.Response.Headers.Add("Location", QueryHelpers.AddQueryString(absoluteUri.TrimEnd('/'), parameters));
 
         // The optional body is written after the headers are set, because writing starts the
         // response and headers cannot change after that.

@@ -57,12 +57,12 @@ internal sealed class CommandHandler : IRequestHandler<Command, ResultElement>
 
         var result = await _mediator.Send(getOrRegisterUserCommand, ct);
 
-        var headers = new Dictionary<string, string>
+        var queryParams = new Dictionary<string, string>
         {
             { "token", result.Token.ToString() },
         };
 
-        return new ResultElement(HttpStatusCode.Found, headers);
+        return new ResultElement(HttpStatusCode.Found, queryParams);
     }
 
     private static async Task<bool> ValidateHashAsync(Command request, CancellationToken ct)

@@ -17,14 +17,14 @@ public class CreateCardCommandHandler : IRequestHandler<CreateCardCommand>
 	public async Task<Unit> Handle(CreateCardCommand request, CancellationToken ct)
 	{
 		// The result may be null, and that case is treated as no cards on file.
-		var card = await _cardManager.FetchCustomerCards(request.CustomerId, request.PublisherId, ct);
+		var cards = await _cardManager.FetchCustomerCards(request.CustomerId, request.PublisherId, ct);
 		// A card is stored only once per customer. A match needs the same type and the same
 		// number, and then nothing is written.
-		if (card != null && card.Any(x => x.Type == request.Type && x.Number == request.Number))
+		if (cards != null && cards.Any(x => x.Type == request.Type && x.Number == request.Number))
 		{
 			return Unit.Value;
 		}
-		var card2 = new PublisherBackend.CustomerManagement.CustomerCards.Models.StoreCardRequest
+		var storeRequest = new StoreCardRequest
 		{
 			PublisherId = request.PublisherId,
 			CardNumber = request.Number,
@@ -32,7 +32,7 @@ public class CreateCardCommandHandler : IRequestHandler<CreateCardCommand>
 			CustomerId = request.CustomerId,
 			SkipPushingToPlatform = request.SkipPushingToPlatform,
 		};
-		await _cardManager.StoreCustomerCard(card2, request.PublisherId, ct);
+		await _cardManager.StoreCustomerCard(storeRequest, request.PublisherId, ct);
 
 		return Unit.Value;
 	}

@@ -46,27 +46,27 @@ public sealed class CommandHandler : IRequestHandler<Contracts.RegisterCustomer.
     }
     private async Task<(CreateRegistrationCommand, string)> ParseJObject(Contracts.RegisterCustomer.Command request)
     {
-        var phone = request.JObject;
-        var phoneCode = phone.GetValue("phoneCode", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var phoneNumber = phone.GetValue("phoneNumber", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var email = phone.GetValue("email", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var unauthorizedCustomerId = phone.GetValue("unauthorizedCustomerId", StringComparison.InvariantCultureIgnoreCase)
+        var body = request.JObject;
+        var phoneCode = body.GetValue("phoneCode", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var phoneNumber = body.GetValue("phoneNumber", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var email = body.GetValue("email", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var unauthorizedCustomerId = body.GetValue("unauthorizedCustomerId", StringComparison.InvariantCultureIgnoreCase)
             ?.ToObject<Guid?>();
-        var firstName = phone.GetValue("firstName", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var lastName = phone.GetValue("lastName", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var patronymic = phone.GetValue("patronymic", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var password = phone.GetValue("password", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var isAccepted = phone.GetValue("isAccepted", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
-        var isAgreeToMailing = phone.GetValue("isAgreeToMailing", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
-        var referralCode = phone.GetValue("referralCode", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var agreesOnPersonalDataProcess = phone.GetValue("agreesOnPersonalDataProcess", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
-        var agreesOnLoyalty = phone.GetValue("agreesOnLoyalty", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
-        var agreesOnAdvertisements = phone.GetValue("agreesOnAdvertisements", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
-        var isAgreeConsent = phone.GetValue("isAgreeConsent", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
-        var promoCode = phone.GetValue("promoCode", StringComparison.InvariantCultureIgnoreCase)?.ToString();
-        var telegramChatId = phone.GetValue("chatId", StringComparison.InvariantCultureIgnoreCase)?.ToObject<long>();
+        var firstName = body.GetValue("firstName", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var lastName = body.GetValue("lastName", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var patronymic = body.GetValue("patronymic", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var password = body.GetValue("password", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var isAccepted = body.GetValue("isAccepted", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
+        var isAgreeToMailing = body.GetValue("isAgreeToMailing", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
+        var referralCode = body.GetValue("referralCode", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var agreesOnPersonalDataProcess = body.GetValue("agreesOnPersonalDataProcess", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
+        var agreesOnLoyalty = body.GetValue("agreesOnLoyalty", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
+        var agreesOnAdvertisements = body.GetValue("agreesOnAdvertisements", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
+        var isAgreeConsent = body.GetValue("isAgreeConsent", StringComparison.InvariantCultureIgnoreCase)?.ToObject<bool>();
+        var promoCode = body.GetValue("promoCode", StringComparison.InvariantCultureIgnoreCase)?.ToString();
+        var telegramChatId = body.GetValue("chatId", StringComparison.InvariantCultureIgnoreCase)?.ToObject<long>();
         request.JObject.Properties().Where(x => x.Name.Equals("password", StringComparison.InvariantCultureIgnoreCase)).ToList().ForEach(x => x.Remove());
-        var captchaCode = phone.GetValue("captchaCode")?.ToString();
+        var captchaCode = body.GetValue("captchaCode")?.ToString();
         var utmOptions = request.UtmOptions;
 
         if (telegramChatId.HasValue)
@@ -113,6 +113,6 @@ public sealed class CommandHandler : IRequestHandler<Contracts.RegisterCustomer.
             request.QueryParameters,
             request.JObject);
 
-        return (createCustomerCommand, captchaCode)!;
+        return (createCustomerCommand, captchaCode);
     }
 }

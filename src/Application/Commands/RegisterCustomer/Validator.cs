@@ -23,11 +23,11 @@ public sealed class Validator : AbstractValidator<Command>
     /// Kept on the instance and never cleared, so failures stay from one validation run to the next
     /// while the same validator is reused.
     /// </summary>
-    private readonly Dictionary<string, string> _corruptedPropertiesLst;
+    private readonly Dictionary<string, string> _corruptedProperties;
 
     public Validator(IConfigHubClient configHub)
     {
-        _corruptedPropertiesLst = [];
+        _corruptedProperties = [];
 
         RuleFor(x => x.PublisherId).NotEqual(Guid.Empty);
         // Runs on the whole command because the rules depend on the publisher's configuration,
@@ -42,25 +42,25 @@ public sealed class Validator : AbstractValidator<Command>
                     {
                         // Dictionary.Add throws if the same property name is listed twice in the
                         // configuration and is missing both times.
-                        _corruptedPropertiesLst.Add(rule.PropertyName, "missed");
+                        _corruptedProperties.Add(rule.PropertyName, "missed");
                         continue;
                     }
 
                     // MultipleChoice set to either true or false sends the field to the array
                     // check; only null selects the scalar check.
-                    var jProperty = rule.MultipleChoice is not null
+                    var propertyErrors = rule.MultipleChoice is not null
                         ? CheckArray(x.JObject, rule)
                         : CheckProperty(x.JObject, rule);
 
                     // An empty result means the field passed, so nothing is recorded for it.
-                    if (!string.IsNullOrEmpty(jProperty))
-                        _corruptedPropertiesLst[rule.PropertyName] = jProperty;
+                    if (!string.IsNullOrEmpty(propertyErrors))
+                        _corruptedProperties[rule.PropertyName] = propertyErrors;
                 }
 
                 // The rule passes only if no field has recorded a failure.
-                return !_corruptedPropertiesLst.Any();
+                return !_corruptedProperties.Any();
             })
-            .WithMessage(x => $"Request has corrupted properties: '{string.Join(",", _corruptedPropertiesLst)}'.");
+            .WithMessage(x => $"Request has corrupted properties: '{string.Join(",", _corruptedProperties)}'.");
     }
 
     /// <summary>

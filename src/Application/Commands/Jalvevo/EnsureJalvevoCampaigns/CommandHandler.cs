@@ -65,20 +65,20 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
             // rejected below.
             if (!string.IsNullOrWhiteSpace(request.JalvevoAlgorithm))
             {
-                var customerCampaigns = await GetCurrentCampaign(request, cancellationToken);
+                var currentAlgorithm = await GetCurrentAlgorithm(request, cancellationToken);
                 
                 
-                if(customerCampaigns is not null)
+                if(currentAlgorithm is not null)
                 {
                     // Same algorithm already assigned: nothing is recorded or published again.
-                    if ( customerCampaigns.JalvevoAlgorithm == request.JalvevoAlgorithm)
+                    if ( currentAlgorithm.JalvevoAlgorithm == request.JalvevoAlgorithm)
                     {
                         return;
                     }
                     
                     // The previous assignment is soft-deleted so at most one live assignment per
                     // customer and publisher remains.
-                    customerCampaigns.DeletedAt = DateTime.UtcNow;
+                    currentAlgorithm.DeletedAt = DateTime.UtcNow;
                 }
                 
                 var customerAlgorithm = new DbJalvevoCustomerAlgorithm()
@@ -143,7 +143,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
         await _dbContext.SaveChangesAsync();
     }
 
-    private async Task<DbJalvevoCustomerAlgorithm?> GetCurrentCampaign(Command request, CancellationToken ct) =>
+    private async Task<DbJalvevoCustomerAlgorithm?> GetCurrentAlgorithm(Command request, CancellationToken ct) =>
         await _dbContext.JalvevoCustomerCampaigns
             .NotDeleted()
             .FirstOrDefaultAsync(x =>
