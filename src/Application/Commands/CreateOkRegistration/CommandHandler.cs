@@ -36,7 +36,7 @@ namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateOkRegis
 			var authorizationByCustomerConfig = await _configHub.GetValue<CustomAuthorizationConfig>("customerManagement.authorization.custom", request.PublisherId);
 			if (!authorizationByCustomerConfig.IsAuthorizeByCustomerId || string.IsNullOrEmpty(request.LoggedUserId))
 			{
-				_httpContext.Response.StatusCode = 403;
+				_httpContext.Response.StatusCode = StatusCodes.Status403Forbidden;
 				return Unit.Value;
 			}
 			var cmd = new TryRegisterUserAndGetHisTokenLight.Command(request.PublisherId, request.LoggedUserId, request.QueryParamsDictionary);
@@ -60,7 +60,7 @@ namespace PublisherBackend.TokenRetriever.App.Application.Commands.CreateOkRegis
 			);
 			// Headers.Add throws if a Location header is already present on the response.
 			_httpContext.Response.Headers.Add("Location", url);
-			_httpContext.Response.StatusCode = 302;
+			_httpContext.Response.StatusCode = StatusCodes.Status302Found;
 			return Unit.Value;
 		}
 	}

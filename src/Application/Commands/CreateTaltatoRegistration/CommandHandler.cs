@@ -34,7 +34,7 @@ public class CommandHandler : IRequestHandler<Command, Unit>
             || string.IsNullOrWhiteSpace(request.SubId) 
             || request.SubId.Length < 8)
         {
-            _httpContext.Response.StatusCode = 403;
+            _httpContext.Response.StatusCode = StatusCodes.Status403Forbidden;
             return Unit.Value;
         }
 
@@ -67,7 +67,7 @@ public class CommandHandler : IRequestHandler<Command, Unit>
 
         var absoluteServerUri = UriHelper.BuildAbsolute("https", originDomain).TrimEnd('/');
 
-        _httpContext.Response.StatusCode = 302;
+        _httpContext.Response.StatusCode = StatusCodes.Status302Found;
 
         _httpContext.Response.Headers.Add(
             "Location",
