@@ -36,7 +36,6 @@ public sealed class RegistrationsController : ControllerBase
     /// current HttpContext.
     /// </summary>
     private readonly HttpContext _context;
-    private readonly ISession? _session;
     
     public RegistrationsController(IMediator mediator, IPublisherIdAccessor publisherIdAccessor, IHttpContextAccessor contextAccessor)
     {
@@ -160,8 +159,6 @@ public sealed class RegistrationsController : ControllerBase
             );
 
         await _mediator.Send(command, ct);
-
-        return;
     }
 
     [HttpGet("registrations-taltato")]
@@ -178,8 +175,6 @@ public sealed class RegistrationsController : ControllerBase
             );
 
         await _mediator.Send(command, ct);
-
-        return;
     }
 
     [HttpGet("land-by-customer-id")]

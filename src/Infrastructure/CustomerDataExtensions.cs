@@ -43,8 +43,6 @@ public static class CustomerDataExtensions
         }
 
         // The returned text is every digit after '+': "+79991234567" gives "79991234567".
-        phoneNumberSpan = phoneSpan[1..];
-
         return phoneNumberSpan.ToString();
     }
 

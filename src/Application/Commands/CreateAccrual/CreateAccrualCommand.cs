@@ -50,7 +50,7 @@ internal sealed class CreateAccrualCommandHandler : IRequestHandler<CreateAccrua
 				Comment = request.SourceOption.WelcomeBonusComment,
 				ExpirationTrigger = request.SourceOption.AccrualExpirationTrigger,
 				ExpiredAt = request.SourceOption.AccrualExpirationTimespan is null
-					? (DateTime?)null
+					? null
 					: DateTime.UtcNow.Add(request.SourceOption.AccrualExpirationTimespan.Value),
 				PublisherId = request.PublisherId,
 				Code = "WelcomeBonus"

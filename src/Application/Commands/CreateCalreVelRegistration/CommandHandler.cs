@@ -75,10 +75,8 @@ internal sealed class CommandHandler : IRequestHandler<Command, ResultElement>
 
         var hash = Convert.ToHexString(await md5.ComputeHashAsync(ms, ct));
 
-        var isValid = CryptographicOperations.FixedTimeEquals(
+        return CryptographicOperations.FixedTimeEquals(
             Encoding.UTF8.GetBytes(request.Hash.ToUpperInvariant()),
             Encoding.UTF8.GetBytes(hash.ToUpperInvariant()));
-        
-        return isValid;
     }
 }

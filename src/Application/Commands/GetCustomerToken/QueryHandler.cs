@@ -30,7 +30,7 @@ public sealed class QueryHandler : IRequestHandler<Query, TokenInfo>
             return new TokenInfo(tokenId.Value, null);
 
         // Only tokens with no expiry or an expiry still in the future count as live.
-        var token = await _dbContext.CustomerTokens.AsQueryable()
+        var token = await _dbContext.CustomerTokens
             .Where(x => x.PublisherId == request.PublisherId)
             .FirstOrDefaultAsync(x => 
                     (x.ExpiresAt == null || x.ExpiresAt > DateTime.UtcNow)

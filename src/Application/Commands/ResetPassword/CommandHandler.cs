@@ -49,7 +49,7 @@ internal sealed class CommandHandler : IRequestHandler<Contracts.ResetPassword.C
             }
         }
         
-        var customerRegistration = await _dbContext.CustomerRegistrations.NotDeleted().AsQueryable()
+        var customerRegistration = await _dbContext.CustomerRegistrations.NotDeleted()
             .Where(c => c.PublisherId == request.PublisherId)
             .OrderBy(x => x.CustomerId.Length)
             .ThenBy(x => x.CreatedAt)

@@ -36,7 +36,7 @@ public sealed class QueryHandler: IRequestHandler<Query, LandedCustomerInfo>
                     acceptedQuery.User.Contact.FlexParameter6,
                     mechanics);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return LandedCustomerInfo.ErrorResult(JalvevoErrors.DeserializeError);
             }
@@ -83,11 +83,11 @@ public sealed class QueryHandler: IRequestHandler<Query, LandedCustomerInfo>
             decryptedData = MatchNonPrintableControlCharacters.Replace(decryptedData, string.Empty);
             return (true, decryptedData, null);
         }
-        catch (ArgumentNullException e)
+        catch (ArgumentNullException)
         {
             return (false, null, JalvevoErrors.WrongBytesLength);
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return (false, null, JalvevoErrors.WrongPadding);
         }
